@@ -45,6 +45,21 @@ namespace Fenlerio.Firmware.Tests
         }
 
         [Fact]
+        public void Reset_StartsAtTheEntryPoint()
+        {
+            List<States> ran = new List<States>();
+            StateMachine<Results, States> machine = new StateMachine<Results, States>(States.B, Results.Pending);
+
+            machine.AddHandler(States.A, (m, c) => { ran.Add(States.A); return Results.Pending; }, new Context());
+            machine.AddHandler(States.B, (m, c) => { ran.Add(States.B); return Results.Pending; }, new Context());
+            machine.Reset();
+            machine.Start();
+            machine.Run();
+
+            Assert.Equal(new[] { States.B }, ran.ToArray());
+        }
+
+        [Fact]
         public void Misuse_Throws()
         {
             StateMachine<Results, States> machine = new StateMachine<Results, States>(States.A, Results.Pending);

@@ -103,6 +103,7 @@ namespace Fenlerio.Firmware.IO
 		public StateMachine(StateType EntryPoint, ResultType PendingResult)
 		{
 			m_EntryPoint	= EntryPoint;
+			m_ProgramCounter	= EntryPoint;
 			m_Pending		= PendingResult;
 			m_Handlers		= new HandlerList();
 		}
@@ -139,9 +140,9 @@ namespace Fenlerio.Firmware.IO
 		{
 			if (IsRunning)	throw new InvalidOperationException("Machine is flagged as running");
 
-			// Reset rewinds to default(StateType) and calls InitializeState on every registered
+			// Reset rewinds to the entry point and calls InitializeState on every registered
 			// context. A context shared by several states is initialized once per state.
-			m_ProgramCounter				= default(StateType);
+			m_ProgramCounter				= m_EntryPoint;
 			foreach (KeyValuePair<StateType, StateItem> pair in m_Handlers)	pair.Value.Context.InitializeState();
 
 		}
@@ -160,9 +161,8 @@ namespace Fenlerio.Firmware.IO
 		{
 			if (!IsRunning)	throw new InvalidOperationException("Machine is not flagged as running");
 
-			// The program counter starts at default(StateType) after Reset, not at the entry point
-			// given to the constructor. A handler must therefore be registered under the default
-			// value, or this lookup throws.
+			// The program counter starts at the entry point given to the constructor. A handler
+			// must therefore be registered under it, or this lookup throws.
 			StateItem toRun = m_Handlers[m_ProgramCounter];
 
 			//

@@ -94,6 +94,8 @@ namespace Fenlerio.Firmware {
         private AutoResetEvent m_Abort;
         private IoStateMachine m_Machine;
         private IoContext m_Data;
+        private string m_StartPath;
+        private FirmwareImage m_StartImg;
         private bool m_IsDisposed;
         public bool IsDisposed {
             get { return m_IsDisposed; }
@@ -211,8 +213,10 @@ namespace Fenlerio.Firmware {
             m_Abort.Dispose();
         }
         public bool Start(string path, FirmwareImage img) {
-            m_Data.VisaPath = path;
-            m_Data.Img = img;
+            // The request is copied into the context only when the idle state takes it, so a run
+            // in progress keeps its own instrument and image.
+            m_StartPath = path;
+            m_StartImg = img;
             // Clear any earlier abort so it cannot cancel the new run. The start request is seen
             // only when the machine is idle.
             m_Abort.Reset();
@@ -257,10 +261,12 @@ namespace Fenlerio.Firmware {
 				}
 			}
             else if (m_Start.WaitOne(500)) { // wake every half second to check for a start request
-                // A start request only builds the VISA and USB objects and reads the serial; the
-                // serial is kept because the update device must later be matched by serial as well
-                // as by vendor and product ID.
+                // A start request only takes its path and image, builds the VISA and USB objects and
+                // reads the serial; the serial is kept because the update device must later be
+                // matched by serial as well as by vendor and product ID.
                 try {
+                    ctx.VisaPath = m_StartPath;
+                    ctx.Img = m_StartImg;
                     ctx.Visa = new Instrument(ctx.VisaPath);
                     ctx.Usb = new WinUsb();
                     ctx.Serial = ctx.Visa.Serial;

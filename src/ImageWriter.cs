@@ -158,10 +158,10 @@ namespace Fenlerio.Firmware {
 			pstate.SetVector(WorkResults.Error, WorkStates.WORK_STATE_NONE);
 			pstate = m_Machine.AddHandler(WorkStates.WORK_CLEAR_ERRORS, _WorkStateClearErrors, m_Data);
 			pstate.SetVector(WorkResults.Complete, WorkStates.WORK_STATE_GET_DATA);
-			pstate.SetVector(WorkResults.Error, WorkStates.WORK_STATE_ERROR);
+			pstate.SetVector(WorkResults.Error, WorkStates.WORK_STATE_ERROR_NOFLUSH);
 			pstate = m_Machine.AddHandler(WorkStates.WORK_STATE_GET_DATA, _WorkStateGetData, m_Data);
             pstate.SetVector(WorkResults.Complete, WorkStates.WORK_STATE_BOUNCE);
-			pstate.SetVector(WorkResults.Error, WorkStates.WORK_STATE_ERROR);
+			pstate.SetVector(WorkResults.Error, WorkStates.WORK_STATE_ERROR_NOFLUSH);
             pstate = m_Machine.AddHandler(WorkStates.WORK_STATE_BOUNCE, _WorkStateBounce, m_Data);
 			pstate.SetVector(WorkResults.Complete, WorkStates.WORK_STATE_FLUSH_INITIAL);
 			// A bounce failure goes to the no-flush error path because the update device may never

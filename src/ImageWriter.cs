@@ -275,7 +275,8 @@ namespace Fenlerio.Firmware {
                 catch (ThreadAbortException) { throw; }
                 catch (Exception x) {
                     // If WinUsb was built but a later step threw, it is released here so the next
-                    // start request creates a fresh one.
+                    // start request creates a fresh one. The Error result re-enters idle, which
+                    // releases Visa.
                     if (null != ctx.Usb) {
                         try {
                             ctx.Usb.Dispose();
@@ -284,7 +285,7 @@ namespace Fenlerio.Firmware {
                         catch (ThreadAbortException) {}
                         catch {}
                     }
-                    _OnError(x, "ImageWriter._WorkStateIdle");
+                    retval = _OnError(x, "ImageWriter._WorkStateIdle");
                 }
             }
             return retval;

@@ -434,19 +434,23 @@ namespace Fenlerio.Firmware {
                 // The stream is opened here only to learn the file size for StartNewFile and is
                 // disposed right after. FileSend reopens it from the start.
                 ctx.Stream = ctx.Img.GetStream(nextFile, ref ctx.ActiveFileSize);
-                if (ctx.Usb.StartNewFile(ctx.Stream, ctx.ActiveFileSize, nextFile, out proto)) {
-                    if (proto == WinUsb.InstErrors.WUSB_UPDATE_ERROR_NONE) {
-                        ctx.IsTransitioning = false;
-                        ctx.TimeRef = DateTime.Now;
-                        // Pause 200 ms after a successful start request before polling the target
-                        // state.
-                        Thread.Sleep(200);      // give file buffer time to stabilize
+                try {
+                    if (ctx.Usb.StartNewFile(ctx.Stream, ctx.ActiveFileSize, nextFile, out proto)) {
+                        if (proto == WinUsb.InstErrors.WUSB_UPDATE_ERROR_NONE) {
+                            ctx.IsTransitioning = false;
+                            ctx.TimeRef = DateTime.Now;
+                            // Pause 200 ms after a successful start request before polling the target
+                            // state.
+                            Thread.Sleep(200);      // give file buffer time to stabilize
+                        }
+                        else retval = _OnError(string.Format("Error code {0} returned initiating new file transfer request", proto.ToString()));
                     }
-                    else retval = _OnError(string.Format("Error code {0} returned initiating new file transfer request", proto.ToString()));
+                    else retval = _OnError("Unable to start new file transfer");
                 }
-                else retval = _OnError("Unable to start new file transfer");
-                ctx.Stream.Dispose();
-                ctx.Stream = null;
+                finally {
+                    ctx.Stream.Dispose();
+                    ctx.Stream = null;
+                }
             }
 			else {
 				limit = DateTime.Now - ctx.TimeRef;

@@ -148,7 +148,8 @@ namespace Fenlerio.Firmware.IO
                 // state is reset.
                 if (null == manifest)                                           throw new FileNotFoundException("Manifest file could not be found");
 
-                if (!_ParseManifest(manifest.Open()))                           throw new FormatException("Manifest file could not be parsed");
+                using (Stream s = manifest.Open())
+                    if (!_ParseManifest(s))                                     throw new FormatException("Manifest file could not be parsed");
 
 
                 FileBytes = 0;

@@ -584,7 +584,7 @@ namespace Fenlerio.Firmware {
             _OnUpdate(DataEventArgs.UpdateStates.Error);
 			return retval;
         }
-        private WorkResults _WorkStateErrorNoFlush(StateMachine<WorkResults, WorkStates> Macchine, StateMachine<WorkResults, WorkStates>.IContext Context) {
+        private WorkResults _WorkStateErrorNoFlush(StateMachine<WorkResults, WorkStates> Machine, StateMachine<WorkResults, WorkStates>.IContext Context) {
             WorkResults retval = WorkResults.Complete;
             _OnUpdate(DataEventArgs.UpdateStates.Aborted);
             return retval;

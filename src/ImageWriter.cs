@@ -322,7 +322,7 @@ namespace Fenlerio.Firmware {
 		private WorkResults _WorkStateGetData(StateMachine<WorkResults, WorkStates> Machine, StateMachine<WorkResults, WorkStates>.IContext Context) {
             WorkResults retval = WorkResults.Pending;
             IoContext ctx = Context as IoContext;
-            TimeSpan counter = DateTime.Now - ctx.TimeRef;
+            TimeSpan elapsed = DateTime.Now - ctx.TimeRef;
 			bool ok;
             if (ctx.IsTransitioning) {
                 try {
@@ -336,7 +336,7 @@ namespace Fenlerio.Firmware {
                 catch (ThreadAbortException) { throw; }
                 catch (Exception x) { retval = _OnError(x, "[ImageWriter._WorkStateGetData][Get uid]"); }
             }
-            else if (counter.TotalMilliseconds > 500) {
+            else if (elapsed.TotalMilliseconds > 500) {
                 try {
                     ushort status = 0;
                     bool ok1 = ctx.Visa.ReadSTB(out status);
@@ -428,7 +428,7 @@ namespace Fenlerio.Firmware {
             IoContext ctx = Context as IoContext;
 			WinUsb.InstErrors proto;
 			WinUsb.InstStates state;
-            TimeSpan limit;
+            TimeSpan elapsed;
             if (ctx.IsTransitioning) {
                 string nextFile = ctx.FileNames[ctx.FileIndex];
                 // The stream is opened here only to learn the file size for StartNewFile and is
@@ -453,14 +453,14 @@ namespace Fenlerio.Firmware {
                 }
             }
 			else {
-				limit = DateTime.Now - ctx.TimeRef;
+				elapsed = DateTime.Now - ctx.TimeRef;
 				if (!ctx.Usb.GetState(out state, out proto)) {
 					// A failed state read is tolerated for up to 5 seconds after the request
 					// before it counts as an error.
-					if (limit.TotalMilliseconds > 5000) retval = _OnError("Unable to request target state");
+					if (elapsed.TotalMilliseconds > 5000) retval = _OnError("Unable to request target state");
 				}
 				else if (state != WinUsb.InstStates.WUSB_UPDATE_STATE_XFER) {
-					if (limit.TotalMilliseconds > 5000) retval = _OnError(string.Format("Device is in the incorrect state.  Expected={0}, Actual={1}", WinUsb.InstStates.WUSB_UPDATE_STATE_XFER.ToString(), state.ToString()));
+					if (elapsed.TotalMilliseconds > 5000) retval = _OnError(string.Format("Device is in the incorrect state.  Expected={0}, Actual={1}", WinUsb.InstStates.WUSB_UPDATE_STATE_XFER.ToString(), state.ToString()));
                     else if (state == WinUsb.InstStates.WUSB_UPDATE_STATE_WAIT_ADD) ctx.IsTransitioning = true;
 				}
 				else if (proto != WinUsb.InstErrors.WUSB_UPDATE_ERROR_NONE) retval = _OnError(string.Format("Device returned error {0} while requesting a new file transfer", proto.ToString()));

@@ -339,10 +339,10 @@ namespace Fenlerio.Firmware {
             else if (elapsed.TotalMilliseconds > 500) {
                 try {
                     ushort status = 0;
-                    bool ok1 = ctx.Visa.ReadSTB(out status);
+                    ok = ctx.Visa.ReadSTB(out status);
                     // Error is the default so that any path not proven clean fails the state.
                     retval = WorkResults.Error;
-                    if (!ok1) _OnError("Unable to retrieve status byte to check for error after getting UID.");
+                    if (!ok) _OnError("Unable to retrieve status byte to check for error after getting UID.");
                     else if (0 != (0x80 & status)) _OnError("Error bit was set after sending CAL:UID command");
                     else retval = WorkResults.Complete;
                 }

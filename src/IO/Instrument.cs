@@ -23,7 +23,7 @@ namespace Fenlerio.Firmware.IO
             ViStatus result;
 
             UInt32 mgr = 0;
-            UInt32 instance = 0;
+            UInt32 findList = 0;
             UInt32 count;
 
             //
@@ -45,7 +45,7 @@ namespace Fenlerio.Firmware.IO
 
             if (0 != mgr)
             {
-                result = Native.viFindRsrc(mgr, findExpression, out instance, out count, desc);
+                result = Native.viFindRsrc(mgr, findExpression, out findList, out count, desc);
                 // viFindNext returns a non-success status once the list is exhausted, which ends
                 // the loop.
                 while (ViStatus.VI_SUCCESS == result)
@@ -53,13 +53,13 @@ namespace Fenlerio.Firmware.IO
                     retVal.Add(desc.ToString());
                     desc.Clear();
 
-                    result = Native.viFindNext(instance, desc);
+                    result = Native.viFindNext(findList, desc);
                 }
 
-                // instance stays 0 when no resource matched; it is closed here either way. The
+                // findList stays 0 when no resource matched; it is closed here either way. The
                 // resource manager opened for the search is closed too, so nothing stays open
                 // after Find.
-                Native.viClose(instance);
+                Native.viClose(findList);
                 Native.viClose(mgr);
             }
 

@@ -229,8 +229,7 @@ namespace Fenlerio.Firmware {
 
         #region state machine processing handling
         private void _ThreadProc() {
-            bool running;
-            running = true;
+            bool running = true;
             // Run is restarted after any ordinary exception so the worker survives. Only a thread
             // abort ends the loop.
             while (running) {

@@ -214,9 +214,7 @@ namespace Fenlerio.Firmware.IO
             {
                 if (IsOpen)
                 {
-                    ZipArchiveEntry file = null;
-
-                    file = m_File.GetEntry(archive_path);
+                    ZipArchiveEntry file = m_File.GetEntry(archive_path);
                     if (null != file)
                     {
                         retVal      = file.Open();

@@ -19,7 +19,7 @@ namespace Fenlerio.Firmware.IO
         const string                    PARAM_DESC = "desc";
         const string                    PARAM_VERSION = "version";
 
-        CultureInfo                     m_Lang = new System.Globalization.CultureInfo("en-US");
+        CultureInfo                     m_Lang = new CultureInfo("en-US");
         ZipArchive                      m_File = null;
         List<string>                    m_AllFiles = null;
         List<DeviceID>                  m_Devices = null;

@@ -6,7 +6,6 @@ using System.Windows.Threading;
 using System.Threading;
 using System.IO;
 
-using Fenlerio.Firmware;
 using Fenlerio.Firmware.IO;
 
 namespace Fenlerio.Firmware {

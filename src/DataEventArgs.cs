@@ -31,7 +31,7 @@ namespace Fenlerio.Firmware
             Progress = prog;
         }
 
-        #region Public structs
+        #region Public enums
 
         /// <summary>
         /// The values run in the order of an update, from switching to update mode through waiting,
@@ -78,6 +78,6 @@ namespace Fenlerio.Firmware
             Aborted
         };
 
-        #endregion Public structs
+        #endregion Public enums
     }
 }

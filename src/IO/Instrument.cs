@@ -330,9 +330,9 @@ namespace Fenlerio.Firmware.IO
 
         private bool _IoWrite(string cmd)
         {
-            bool retVal	= false;
+            bool retVal = false;
 
-            if (0	!= m_Inst)
+            if (0 != m_Inst)
             {
                 UInt32 count;
                 ViStatus result;

@@ -96,7 +96,7 @@ namespace Fenlerio.Firmware.IO
                         SupportedDeviceDescription = splits[1];
 
                         requiredParams &= ~0x01u;
-                        continue;
+                        break;
                     case PARAM_VERSION:
                         FirmwareVersion = splits[1];
                         requiredParams &= ~0x04u;
